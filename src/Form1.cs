@@ -465,17 +465,18 @@ namespace ObdeZo
                 }
             }
             // With 6Cxx or 61xx, SW2 holds the byte count the card can return (ISO 7816-4). That
-            // many bytes are read and the header length is patched.
+            // many bytes are read at cnt, where the bytes left start, and the header length is
+            // patched.
             if (response.SW1 == 0x6c || response.SW1 == 0x61)
             {
                 /* ok, continuo fino a che serve */
                 s = response.SW2;
-                if (!Smart_ReadBinary((n - 1) * 0x100, s))
+                if (!Smart_ReadBinary(cnt, s))
                 {
                     return false;
                 }
                 file.BaseStream.Write(apduData, 0, s);
-                K = s + (n - 1) * 0x100;
+                K = s + cnt;
                 // basepos + 3 is the first length byte of this record's header. The stream returns
                 // to the end afterwards so the next record is appended.
                 file.BaseStream.Seek(basepos + 0x03, SeekOrigin.Begin);
