@@ -14,12 +14,15 @@ fi
 dotnet build "$here/tests" -nologo -v q
 started=()
 trap 'kill "${started[@]}" 2>/dev/null || true' EXIT
-if ! pgrep -x pcscd >/dev/null; then
+# vpcd listens for the first virtual card on port 35963 (8C7B) once pcscd has loaded it: a pcscd
+# that runs without it is replaced.
+vpcd() { grep -q ':8C7B 00000000:0000 0A' /proc/net/tcp; }
+if ! vpcd; then
+  pkill -x pcscd && sleep 1 || true
   mkdir -p /run/pcscd
   pcscd -f & started+=($!)
 fi
-# vpcd listens for the first virtual card on port 35963 (8C7B) once pcscd has loaded it.
-until grep -q ':8C7B 00000000:0000 0A' /proc/net/tcp; do sleep 0.2; done
+until vpcd; do sleep 0.2; done
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :99 & started+=($!)
   export DISPLAY=:99

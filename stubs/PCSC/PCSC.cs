@@ -42,10 +42,12 @@ namespace PCSC
         [DllImport("libdl.so.2")]
         private static extern IntPtr dlsym(IntPtr handle, string name);
 
+        private static readonly IntPtr library = dlopen(Lib, 1);
+
         // The library's own g_rgSCardT0Pci or g_rgSCardT1Pci.
         internal static IntPtr SendPci(SCardProtocol protocol)
         {
-            return dlsym(dlopen(Lib, 1), protocol == SCardProtocol.T1 ? "g_rgSCardT1Pci" : "g_rgSCardT0Pci");
+            return dlsym(library, protocol == SCardProtocol.T1 ? "g_rgSCardT1Pci" : "g_rgSCardT0Pci");
         }
 
         internal static void Check(string function, IntPtr result)
