@@ -190,9 +190,9 @@ public class Form1Tests : IDisposable
                     Messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
                     box.Close();
                 }
-                var dialog = Get<FolderBrowserDialog>("folderBrowserDialog1");
                 if (Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "DialogForm"))
                 {
+                    var dialog = Get<FolderBrowserDialog>("folderBrowserDialog1");
                     dialog.SelectedPath = Folder;
                     ((Button)typeof(FolderBrowserDialog).GetField("okButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
                 }
