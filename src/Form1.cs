@@ -455,8 +455,9 @@ namespace ObdeZo
                 else if ((response.SW1 == 0x6c || response.SW1 == 0x61)
                          && response.SW2 == 0xfe)
                 {
-                    // With SW1 6C or 61 and SW2 FE the loop repeats the same read unchanged.
-                    ; /* ignore */
+                    // With SW1 6C or 61 and SW2 FE the read is repeated for the FE bytes the card
+                    // has.
+                    len = response.SW2;
                 }
                 else
                 {
@@ -902,7 +903,7 @@ namespace ObdeZo
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // Fractional seconds are rounded to the nearest second, with ties going to the even
             // value: 1.5 s gives 2 and 2.5 s gives 2.
-            return Convert.ToInt64((date - epoch).TotalSeconds);
+            return Convert.ToInt64((date.ToUniversalTime() - epoch).TotalSeconds);
         }
         #endregion
         void Genera_Nome_Smart()
@@ -974,7 +975,7 @@ namespace ObdeZo
         {
             ConnCard();
         }
-        private void ConnCard()
+        private bool ConnCard()
         {
 
             if (!readerName.Equals(""))
@@ -992,7 +993,7 @@ namespace ObdeZo
                 catch ( Exception expt)
                 {
                     MessageBox.Show("Controlla inserimento carta!", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                    return;
+                    return false;
                 }
                  // Protocollo gestito T=0
                 if (rfidReader.ActiveProtocol == SCardProtocol.T0)
@@ -1010,11 +1011,12 @@ namespace ObdeZo
                 btnConnect.Enabled = false;
                 btnReadCard.Enabled = true;
                 btnGetReaders.Enabled = false;
+                return true;
             }
             else
             {
                 MessageBox.Show("Seleziona un reader!", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-
+                return false;
             }
         }
 
@@ -1176,7 +1178,11 @@ namespace ObdeZo
                     // second copies in the file get type byte 0x02.
                     DiscCard();
                     Thread.Sleep(1000);
-                    ConnCard();
+                    if (!ConnCard())
+                    {
+                        sw.Close();
+                        return;
+                    }
                     Thread.Sleep(1000);
                     // Scarica ICC_FID DF_CONTESTO XXXX
                     if (!Scarica_EF(ID_EF[0], false, sw))

@@ -89,19 +89,24 @@ public class Form1Tests : IDisposable
     public void Scarica_profile_1_moves_the_file_named_from_the_card_and_stamps_it()
     {
         Program.Profilo = 1;
+        // The stamp is in UTC whatever the machine's time zone.
+        long before = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
         using (new Card(Ef.Card(true)))
         {
             window.Connect();
             window.Click("btnReadCard");
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
             string file = Directory.GetFiles(".").Select(Path.GetFileName).Single(f => f != "Log.txt");
             Assert.Matches(FileName, file);
-            // Framing, patched lengths (300 bytes, and 256 ended by 6B00), the 6700 end and the
+            // Framing, patched lengths (510 bytes, and 256 ended by 6B00), the 6700 end and the
             // signature records of both generations.
             Assert.Equal(Ef.Expected(G1, 0).Concat(Ef.Expected(G2, 2)), Ef.Records(file));
             Assert.Equal(new[] { @"Creato File:.\" + file }, window.Messages);
             Assert.Contains("Creato File: .\\" + file, File.ReadAllText("Log.txt"));
 
-            long before = Form1.ToUnixTime(DateTime.Now);
             Program.Profilo = 2;
             window.Click("btnDisconnect");
             window.Click("btnConnect");
@@ -109,7 +114,7 @@ public class Form1Tests : IDisposable
             var records = Ef.Records("TMP.DDD");
             Assert.Contains("050E/0/" + Ef.Hex(Stamp), records);
             string stamped = records.Single(r => r.StartsWith("050E/2/"));
-            Assert.InRange(Convert.ToInt64(stamped.Substring(7), 16), before - 60, before + 1);
+            Assert.InRange(Convert.ToInt64(stamped.Substring(7), 16), before, before + 60);
         }
     }
 
@@ -134,7 +139,7 @@ public class Form1Tests : IDisposable
     public void Scarica_other_profile_leaves_TMP_and_the_card_unstamped()
     {
         Program.Profilo = 2;
-        // First generation only, on a card that answers 6Cxx past the end of an EF.
+        // First generation only, on a card that answers 6Cxx past the end of an EF: 6CFE for 0504.
         using (new Card(Ef.Card(false), "--6c"))
         {
             window.Connect();
@@ -234,6 +239,8 @@ public class Form1Tests : IDisposable
         static readonly string Dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/TachoCard/bin/Debug/net10.0/TachoCard.dll");
         readonly Process process;
         readonly List<string> events = new List<string>();
+        // A download that never ends fails when the card is taken out.
+        readonly System.Threading.Timer watchdog;
 
         public Card(string cardFile, string option = "")
         {
@@ -242,6 +249,7 @@ public class Form1Tests : IDisposable
             process.BeginOutputReadLine();
             // pcscd powers a card on as soon as it sees it.
             WaitFor("Power on");
+            watchdog = new System.Threading.Timer(_ => process.Kill(), null, 30000, -1);
         }
 
         public void Clear()
@@ -264,7 +272,9 @@ public class Form1Tests : IDisposable
 
         public void Dispose()
         {
-            process.Kill();
+            watchdog.Dispose();
+            if (!process.HasExited)
+                process.Kill();
             process.WaitForExit();
             // vpcd notices that the card is gone.
             System.Threading.Thread.Sleep(1000);
@@ -286,7 +296,7 @@ public class Form1Tests : IDisposable
                     var holder = new StringBuilder("\u001aI100000123456700\u0001".PadRight(65)).Append("\u0001ROSSI".PadRight(36)).Append("\u0001MARIO".PadRight(42));
                     return Encoding.ASCII.GetBytes(holder.ToString());
                 case "050E": return Stamp;
-                case "0504": return Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+                case "0504": return Enumerable.Range(0, 510).Select(i => (byte)i).ToArray();
                 case "0505": return Enumerable.Range(0, 256).Select(i => (byte)~i).ToArray();
                 default: return Encoding.ASCII.GetBytes(fid);
             }
