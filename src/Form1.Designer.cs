@@ -92,7 +92,7 @@ namespace ObdeZo
             this.btnDisconnect.StateCommon.Content.ShortText.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.btnDisconnect.TabIndex = 5;
             this.btnDisconnect.Values.Text = "Disconnetti";
-            this.btnDisconnect.Click += new System.EventHandler(this.kryptonButton2_Click);
+            this.btnDisconnect.Click += new System.EventHandler(this.btnDisconnect_Click);
             // 
             // btnConnect
             // 
@@ -102,7 +102,7 @@ namespace ObdeZo
             this.btnConnect.StateCommon.Content.ShortText.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.btnConnect.TabIndex = 4;
             this.btnConnect.Values.Text = "Connetti";
-            this.btnConnect.Click += new System.EventHandler(this.kryptonButton1_Click);
+            this.btnConnect.Click += new System.EventHandler(this.btnConnect_Click);
             // 
             // btnGetReaders
             // 
@@ -112,7 +112,7 @@ namespace ObdeZo
             this.btnGetReaders.StateCommon.Content.ShortText.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.btnGetReaders.TabIndex = 3;
             this.btnGetReaders.Values.Text = "Lista Lettori";
-            this.btnGetReaders.Click += new System.EventHandler(this.btnGetReaders_Click_1);
+            this.btnGetReaders.Click += new System.EventHandler(this.btnGetReaders_Click);
             // 
             // statusStrip1
             // 

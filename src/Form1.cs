@@ -952,7 +952,7 @@ namespace ObdeZo
         }
         #region Controlli UI
 
-        private void btnGetReaders_Click_1(object sender, EventArgs e)
+        private void btnGetReaders_Click(object sender, EventArgs e)
         {
             readerNames = context.GetReaders();
             if (NoReaderFound(readerNames))
@@ -971,7 +971,7 @@ namespace ObdeZo
 
         }
 
-        private void kryptonButton1_Click(object sender, EventArgs e)
+        private void btnConnect_Click(object sender, EventArgs e)
         {
             ConnCard();
         }
@@ -1020,7 +1020,7 @@ namespace ObdeZo
             }
         }
 
-        private void kryptonButton2_Click(object sender, EventArgs e)
+        private void btnDisconnect_Click(object sender, EventArgs e)
         {
             DiscCard();
         }
