@@ -14,7 +14,7 @@ namespace ObdeZo
     public partial class Form1 : Form
     {
         private String[] readerNames = null;
-        private IsoReader rfidReader = null;
+        private IsoReader cardReader = null;
         private String readerName = "";
         private const ushort SC_APDU_BUFF_SIZE = 256;
         private const ushort STRINGA3_LEN = 20;
@@ -566,7 +566,7 @@ namespace ObdeZo
         bool Smart_SelectID(int ID)
         {
             // Set command APDU
-            CommandApdu apdu = new CommandApdu(IsoCase.Case3Short, rfidReader.ActiveProtocol)
+            CommandApdu apdu = new CommandApdu(IsoCase.Case3Short, cardReader.ActiveProtocol)
             {
                 CLA = 0x00,
                 INS = 0xA4,
@@ -576,7 +576,7 @@ namespace ObdeZo
             };
 
             // Exchange APDU
-            response = rfidReader.Transmit(apdu);
+            response = cardReader.Transmit(apdu);
 
             byte[] tag = new byte[2];
             tag[0] = Hi(ID);
@@ -601,7 +601,7 @@ namespace ObdeZo
         bool Smart_ReadBinary(int Scostamento, byte length)
         {
             // Set command APDU
-            CommandApdu apdu = new CommandApdu(IsoCase.Case2Short, rfidReader.ActiveProtocol)
+            CommandApdu apdu = new CommandApdu(IsoCase.Case2Short, cardReader.ActiveProtocol)
             {
                 CLA = 0x00,
                 INS = 0xB0,
@@ -610,7 +610,7 @@ namespace ObdeZo
                 Le  = length
             };
             // Exchange APDU
-            response = rfidReader.Transmit(apdu);
+            response = cardReader.Transmit(apdu);
             ScritturaLog.descrizione = @"STATUS: (" + String.Format("{0:X2}", response.SW1) + @" " + String.Format("{0:X2}", response.SW2) + @") " + Environment.NewLine;
             ScritturaLog.ScriviLog();
                 if (response.SW1 == 0x90 && response.SW2 == 0x00)
@@ -636,7 +636,7 @@ namespace ObdeZo
         bool Smart_PerformHash()
         {
             // Only the status word is checked; no data from this response is used.
-            CommandApdu apdu = new CommandApdu(IsoCase.Case2Short, rfidReader.ActiveProtocol)
+            CommandApdu apdu = new CommandApdu(IsoCase.Case2Short, cardReader.ActiveProtocol)
             {
                 CLA = 0x80,
                 INS = 0x2A,
@@ -646,7 +646,7 @@ namespace ObdeZo
             };
 
 
-            response = rfidReader.Transmit(apdu);
+            response = cardReader.Transmit(apdu);
 
             if (response.SW1 == 0x90 && response.SW2 == 0x00)
             {
@@ -668,7 +668,7 @@ namespace ObdeZo
         {
             // The parameter shadows the len field, so this call leaves the read loop's Le
             // untouched. On success apduData holds the signature that Scarica_EF writes next.
-            CommandApdu apdu = new CommandApdu(IsoCase.Case2Short, rfidReader.ActiveProtocol)
+            CommandApdu apdu = new CommandApdu(IsoCase.Case2Short, cardReader.ActiveProtocol)
             {
                 CLA = 0x00,
                 INS = 0x2A,
@@ -678,7 +678,7 @@ namespace ObdeZo
             };
 
 
-            response = rfidReader.Transmit(apdu);
+            response = cardReader.Transmit(apdu);
 
             if (response.SW1 == 0x90 && response.SW2 == 0x00)
             {
@@ -738,7 +738,7 @@ namespace ObdeZo
         //Seleziona Cartella (DF) tramite AID
         bool Smart_Select_AID(byte[] AID, byte AID_Lenght)
         {
-            CommandApdu apdu = new CommandApdu(IsoCase.Case3Short, rfidReader.ActiveProtocol)
+            CommandApdu apdu = new CommandApdu(IsoCase.Case3Short, cardReader.ActiveProtocol)
             {
                 CLA = 0x00,
                 INS = 0xA4,
@@ -747,7 +747,7 @@ namespace ObdeZo
                 Data = AID
             };
 
-            response = rfidReader.Transmit(apdu);
+            response = cardReader.Transmit(apdu);
 
             // Only 9000 counts as success.
             if (response.SW1 == 0x90 && response.SW2 == 0x00)
@@ -862,7 +862,7 @@ namespace ObdeZo
 
             // P1 has bit 8 cleared so the offset is used as an offset and not as a short EF
             // identifier. Offsets above 0x7FFF cannot be expressed.
-            CommandApdu apdu = new CommandApdu(IsoCase.Case3Short, rfidReader.ActiveProtocol)
+            CommandApdu apdu = new CommandApdu(IsoCase.Case3Short, cardReader.ActiveProtocol)
             {
                 CLA = 0x00,
                 INS = 0xD6,
@@ -871,7 +871,7 @@ namespace ObdeZo
                 Data = DataS
             };
 
-            response = rfidReader.Transmit(apdu);
+            response = cardReader.Transmit(apdu);
 
             if (response.SW1 == 0x90 && response.SW2 == 0x00)
             {
@@ -987,7 +987,7 @@ namespace ObdeZo
                     // Both T=0 and T=1 are offered first. When T=1 is negotiated, the context is
                     // re-established and the reader reopened with T=0 only, so commands always go
                     // out over T=0.
-                    rfidReader = new IsoReader(context, readerName, SCardShareMode.Shared
+                    cardReader = new IsoReader(context, readerName, SCardShareMode.Shared
                      , SCardProtocol.T0 | SCardProtocol.T1, true);
                 }
                 catch ( Exception expt)
@@ -996,7 +996,7 @@ namespace ObdeZo
                     return false;
                 }
                  // Protocollo gestito T=0
-                if (rfidReader.ActiveProtocol == SCardProtocol.T0)
+                if (cardReader.ActiveProtocol == SCardProtocol.T0)
                 {
                     // Do nothing 
                 }
@@ -1004,7 +1004,7 @@ namespace ObdeZo
                 {
                     // Resetto e riconnetto
                     context.Establish(SCardScope.System);
-                    rfidReader = new IsoReader(context, readerName, SCardShareMode.Shared,SCardProtocol.T0, true);
+                    cardReader = new IsoReader(context, readerName, SCardShareMode.Shared,SCardProtocol.T0, true);
 
                 }
                 btnDisconnect.Enabled = true;
@@ -1028,7 +1028,7 @@ namespace ObdeZo
         {
             // Unpower takes power off the card, so the next connection starts from a reset card
             // with no DF or EF selected. The second-generation download relies on this reset.
-            rfidReader.Disconnect(SCardReaderDisposition.Unpower);
+            cardReader.Disconnect(SCardReaderDisposition.Unpower);
             btnDisconnect.Enabled = false;
             btnConnect.Enabled = true;
             btnReadCard.Enabled = false;
