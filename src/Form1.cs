@@ -380,7 +380,7 @@ namespace ObdeZo
         // Scarica EF attualmente selezionata
         bool Scarica_EF(int Id, bool Firma, BinaryWriter file)
         {
-            Byte n, s;
+            Byte s;
             int K;
             long basepos;
             int cnt = 0;
@@ -423,13 +423,12 @@ namespace ObdeZo
             // first-generation signature, 0x02 for second-generation data and 0x03 for a
             // second-generation signature.
             file.BaseStream.Write(apduData, 0, 5);
-            n = 0;
             ScritturaLog.descrizione = "Read Binary ID: (" + String.Format("{0:X4}", Id) + ") " + GetFileId(tag) + Environment.NewLine;
             ScritturaLog.ScriviLog();
             ScritturaLog.descrizione = "";
             // Esegui lettura binary
             /* richiedi lunghezza massima dati */
-            len = (Byte)0;
+            len = 0;
             /* leggi fino ad 'EOF' */
             while (true)
             {
@@ -823,8 +822,6 @@ namespace ObdeZo
             epoch += ((long)apduData[1]) << 16;
             epoch += ((long)apduData[2]) << 8;
             epoch += (long)apduData[3];
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0).AddSeconds(epoch);
-            string DataOraCarta1 = dt.ToString("HH:mm dd/MM/yy");
             return true;
         }
 
@@ -889,9 +886,7 @@ namespace ObdeZo
         #region Time
         void CurrentTimeToEpoch(ref long epoch)
         {
-            DateTime CurrentTime = new DateTime();
-            CurrentTime = DateTime.Now;
-            epoch = ToUnixTime(CurrentTime);
+            epoch = ToUnixTime(DateTime.Now);
         }
         /// <summary>
         /// Converts .NET DateTime to unix timestamp format (Seconds since Unix Epoch - Coordinated Universal Time (UTC), January 1, 1970)
@@ -909,13 +904,12 @@ namespace ObdeZo
         void Genera_Nome_Smart()
         {
             char[] Nazione = new char[3];
-            char[] StringaC = new char[256];
             // The name is "C_" + 14 date characters + [17] name characters + "_" + 16 characters +
             // ".DDD", so its length is [17] + 37. With [17] = 7 that is 44 characters.
             NomeFile_DDD = new char[Dati_temporanei[17] + 37];
             // ASCII decoding turns bytes above 0x7F into '?', which CarattereNomeFile then
             // replaces with '_'.
-            StringaC = Encoding.ASCII.GetChars(Dati_temporanei);
+            char[] StringaC = Encoding.ASCII.GetChars(Dati_temporanei);
             Nazione[0] = Nazioni[Dati_temporanei[0]][0];
             Nazione[2] = Nazioni[Dati_temporanei[0]][2];
             NomeFile_DDD[0] = 'C';
@@ -990,7 +984,7 @@ namespace ObdeZo
                     cardReader = new IsoReader(context, readerName, SCardShareMode.Shared
                      , SCardProtocol.T0 | SCardProtocol.T1, true);
                 }
-                catch ( Exception expt)
+                catch (Exception)
                 {
                     MessageBox.Show("Controlla inserimento carta!", "Attenzione", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return false;
